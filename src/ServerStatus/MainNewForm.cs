@@ -340,6 +340,7 @@ namespace CyviTia
 			// 
 			this.miScan.Index = 0;
 			this.miScan.Text = "Scan";
+			this.miScan.Click += new System.EventHandler(this.ScanBtn_Click);
 			// 
 			// miProperties
 			// 
