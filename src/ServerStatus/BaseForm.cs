@@ -77,9 +77,16 @@ namespace ServerStatus
 			HideForm();
 		}
 
+		// A window hidden to the tray is not Normal, also where the window system
+		// can't minimize it (Mono with no window manager).
+		public new FormWindowState WindowState
+		{
+			get { return this.Visible ? base.WindowState : FormWindowState.Minimized; }
+			set { base.WindowState = value; }
+		}
+
 		public void HideForm()
 		{
-			this.WindowState = FormWindowState.Minimized;
 			this.Hide();
 		}
 
