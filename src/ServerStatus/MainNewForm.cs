@@ -512,6 +512,7 @@ namespace CyviTia
 			EnableScanBox.Checked = true;
 
 			//start the first scan
+			CreateHandle();	// its results come back to this thread through the handle
 			StartScanThread();
 		}
 
