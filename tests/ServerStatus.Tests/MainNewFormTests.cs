@@ -26,6 +26,7 @@ namespace ServerStatus.Tests
 		private const string BACKUP = ".tests-backup";
 		private readonly List<TcpListener> listeners = new List<TcpListener>();
 		private bool winAmpMoved;
+		private bool clsidMade;
 
 		public MainNewFormTests()
 		{
@@ -39,6 +40,8 @@ namespace ServerStatus.Tests
 			Move(Registry.CurrentUser, SETTINGS + BACKUP, SETTINGS);
 			if (winAmpMoved)
 				Move(Registry.ClassesRoot, WINAMP + BACKUP, WINAMP);
+			if (clsidMade)
+				Registry.ClassesRoot.DeleteSubKeyTree("CLSID", false);
 		}
 
 		[Fact]
@@ -311,6 +314,7 @@ namespace ServerStatus.Tests
 		// Moves WinAmp's key aside and registers the given program, if any, in its place.
 		private void RegisterWinAmp(string path)
 		{
+			clsidMade = Registry.ClassesRoot.OpenSubKey("CLSID") == null;
 			Move(Registry.ClassesRoot, WINAMP, WINAMP + BACKUP);
 			winAmpMoved = true;
 			if (path != null)
