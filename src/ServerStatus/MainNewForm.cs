@@ -240,6 +240,11 @@ namespace CyviTia
 																			0,
 																			0,
 																			0});
+			this.TimeIntervalBox.Minimum = new System.Decimal(new int[] {
+																			1,
+																			0,
+																			0,
+																			0});
 			this.TimeIntervalBox.Name = "TimeIntervalBox";
 			this.TimeIntervalBox.Size = new System.Drawing.Size(44, 20);
 			this.TimeIntervalBox.TabIndex = 13;

@@ -193,6 +193,15 @@ namespace ServerStatus.Tests
 			Assert.Equal(2, hosts.ValueCount);
 			Assert.Equal("127.0.0.1:1:1", hosts.GetValue("Renamed"));
 			Assert.Equal("127.0.0.1:2:0", hosts.GetValue("Second"));
+
+			// an interval typed as 0 is taken as the box's least, 1 second, and the next start loads it
+			using (MainNewForm form = Open())
+			{
+				Get<NumericUpDown>(form, "TimeIntervalBox").Text = "0";
+				Get<Button>(form, "ApplyBtn").PerformClick();
+			}
+			using (MainNewForm form = Open())
+				Assert.Equal(1000, ((System.Windows.Forms.Timer)Field(form, "timer1")).Interval);
 		}
 
 		[Fact]
