@@ -666,7 +666,7 @@ namespace CyviTia
 				{
 					Server server = new Server(IPAddress.Parse(lvi.SubItems[1].Text), int.Parse(lvi.SubItems[2].Text), false);
 					servers.Add(server);
-					ScanServerDelegate processDelegate = new ScanServerDelegate(this.Process);
+					ScanServerDelegate processDelegate = new ScanServerDelegate(this.ScanServer);
 					processDelegate.BeginInvoke(server, new AsyncCallback(this.ScanServerCallback), processDelegate);
 				}
 			}
@@ -675,7 +675,7 @@ namespace CyviTia
 		// Try to connect to the server's port.
 		// Any exception is caught and its message
 		// is returned in the scan result.
-		private ScanResult Process(Server server)
+		private ScanResult ScanServer(Server server)
 		{
 			ScanResult result = new ScanResult(server);
 
