@@ -732,7 +732,7 @@ namespace CyviTia
 				}
 				DateTime d = DateTime.Now;
 				myStatus = "> " + d.Hour + ":" + d.Minute + ":" + d.Second + " " 
-					+ ip.ToString() + " " + errMessage.ToString() + "\r\n";
+					+ ip.ToString() + " " + errMessage + "\r\n";
 				LogBox.AppendText(myStatus);
 			}
 		}
@@ -744,7 +744,7 @@ namespace CyviTia
 				int total = 0;
 				foreach (ListViewItem item in listView1.Items)
 				{
-					if (item.Checked && item.Tag != null && (Convert.ToBoolean(item.Tag) == true))
+					if (item.Checked && item.Tag != null && Convert.ToBoolean(item.Tag))
 					{
 						total++;
 					}
@@ -793,10 +793,10 @@ namespace CyviTia
 
 				foreach (ListViewItem lvi in listView1.Items)
 				{
-					if (lvi.SubItems[1].Text.ToString() == res.Server.IP.ToString() &&
+					if (lvi.SubItems[1].Text == res.Server.IP.ToString() &&
 						int.Parse(lvi.SubItems[2].Text) == res.Server.Port)
 					{
-						lvi.Tag = (res.Result)? true: false;
+						lvi.Tag = res.Result;
 						lvi.ImageIndex = (res.Result)? 1 : 0;
 					}
 				}
