@@ -530,7 +530,6 @@ namespace CyviTia
 			RegistryKey rkServerStatus = rk.OpenSubKey("ServerStatus", true);
 			if (rkServerStatus == null)	rkServerStatus = rk.CreateSubKey("ServerStatus");
 
-			object v = rkServerStatus.GetValue("Interval");
 			rkServerStatus.SetValue("Interval", TimeIntervalBox.Value.ToString());
 			timer1.Interval = 1000 * int.Parse(TimeIntervalBox.Value.ToString());
 
@@ -582,8 +581,7 @@ namespace CyviTia
 				listView1.Items.Clear();
 				foreach (string name in rkHosts.GetValueNames())
 				{
-					string value = "", vName, vIP, vPort;
-					vName = ""; vIP = ""; vPort = "";
+					string value, vName, vIP, vPort;
 					bool vChecked = false;
 
 					value = rkHosts.GetValue(name).ToString();
@@ -658,7 +656,6 @@ namespace CyviTia
 
 			notifyIcon1.Text = this.AvailableServersCount.ToString() +
 				" серверов доступно. Сканирую..";
-			LogBox.Clear();
 			ArrayList servers = new ArrayList();
 			foreach (ListViewItem lvi in listView1.Items)
 			{
@@ -775,8 +772,7 @@ namespace CyviTia
 		{
 			if(this.InvokeRequired)
 			{
-				object[] parameters = new object[] {result};
-				this.Invoke(new AsyncCallback(ScanServerCallback), parameters);
+				this.Invoke(new AsyncCallback(ScanServerCallback), new object[] {result});
 			}
 			else
 			{
@@ -801,8 +797,7 @@ namespace CyviTia
 					}
 				}
 			
-				Thread thread = Thread.CurrentThread;
-				this.ShowProgress(thread, new ShowProgressArgs("Scan " + res.Server.IP.ToString() + " complete..\r\n", res.Server));
+				this.ShowProgress(Thread.CurrentThread, new ShowProgressArgs("Scan " + res.Server.IP.ToString() + " complete..\r\n", res.Server));
 			}
 		}
 
